@@ -175,7 +175,7 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
          {
             // Merges the two objects textually by dropping the first's closing brace and the
             // second's opening one, so {"A":1} and {"B":2} become {"A":1,\n"B":2}.
-            jsonBuilder = new StringBuilder(jsonBuilder.ToString().TrimEnd().TrimEnd('}'));
+            jsonBuilder = new StringBuilder(jsonBuilder.ToString().TrimEnd()[..^1]);
             jsonBuilder.Append($",\n{secrets[$"{insensitiveSecret}"].Secret.TrimStart().TrimStart('{')}");
          }
       }
