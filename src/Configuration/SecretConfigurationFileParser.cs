@@ -35,7 +35,7 @@ public static class SecretConfigurationFileParser
             break;
          default:
             // Strings give their text; numbers and true/false give their JSON text.
-            data[path ?? string.Empty] = element.ToString();
+            data[path ?? string.Empty] = element.ValueKind == JsonValueKind.String ? element.GetString() : element.GetRawText();
             break;
       }
    }
