@@ -60,7 +60,6 @@ public sealed class MotoServer : IDisposable
       var bytes = binary ? new MemoryStream(Encoding.UTF8.GetBytes(Convert.ToBase64String(Encoding.UTF8.GetBytes(json)))) : null;
       try
       {
-         _client.DescribeSecretAsync(new DescribeSecretRequest { SecretId = name }).GetAwaiter().GetResult();
          _client.PutSecretValueAsync(new PutSecretValueRequest { SecretId = name, SecretString = binary ? null : json, SecretBinary = bytes }).GetAwaiter().GetResult();
       }
       catch (ResourceNotFoundException)

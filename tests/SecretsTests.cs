@@ -3,8 +3,6 @@
  * AddAmazonSecretsManager on a ConfigurationBuilder, Build, then the built configuration; and
  * EnvironmentVariables.
  */
-using System.Text.Json;
-
 using Amazon.Runtime;
 
 using Microsoft.Extensions.Configuration;
@@ -116,13 +114,11 @@ public class SecretsTests(MotoServer moto)
       moto.Put("reload_insen", """{"A":"1"}""");
       var log = new Log();
       using var root = Build("reload", log, reload: true);
-      var fired = 0;
-      root.GetReloadToken().RegisterChangeCallback(_ => Interlocked.Increment(ref fired), null);
+      var reloaded = MotoServer.Reloaded(root);
 
       log.WaitFor("Successfully retrieved", 3);
-      Assert.Equal(0, fired);
+      Assert.False(reloaded.IsCompleted);
 
-      var reloaded = MotoServer.Reloaded(root);
       moto.Put("reload_insen", """{"A":"2"}""");
       await reloaded.WaitAsync(TimeSpan.FromSeconds(15));
       Assert.Equal("2", root["A"]);
