@@ -93,6 +93,8 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
     _lastSecretVersion = new StringBuilder(secrets.Version);
     if (_reloadOnChange)
     {
+      // A repeated Load, as IConfigurationRoot.Reload makes, stops the loop of the one before.
+      _cancellationToken?.Cancel();
       _cancellationToken = new CancellationTokenSource();
       // The task is kept so Dispose can wait for it; it starts only after the first load
       // succeeded.
@@ -190,7 +192,7 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
       {
         // Joins two JSON objects by cutting the closing brace of the first and the opening brace
         // of the second, e.g. {"a":1} and {"b":2} become {"a":1,\n"b":2}.
-        sb = new StringBuilder(sb.ToString().TrimEnd().TrimEnd('}'));
+        sb = new StringBuilder(sb.ToString().TrimEnd()[..^1]);
         sb.Append($",\n{secrets[insensitiveSecret].SecretString.TrimStart().TrimStart('{')}");
       }
     }
@@ -200,8 +202,9 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
     _ = System.Text.Json.JsonDocument.Parse(secretString);
 
     var sbVersion = new StringBuilder();
-    // Version order follows dictionary enumeration of the fetched secrets.
-    foreach (var secret in secrets)
+    // Version order follows the names of the fetched secrets, so the same versions give the same
+    // string.
+    foreach (var secret in secrets.OrderBy(secret => secret.Key))
     {
       sbVersion.Append(secret.Value.Version);
     }
@@ -213,6 +216,7 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
   {
     // Cancelling stops the Delay so the polling task ends and can be awaited below.
     _cancellationToken?.Cancel();
+    _cancellationToken?.Dispose();
     _cancellationToken = null;
 
     try
@@ -225,6 +229,7 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
     }
 
     _pollingTask = null;
+    Client.Dispose();
   }
 
   private void SetData(string secrets, bool triggerReload)

@@ -4,7 +4,7 @@
  * value. PrepareSecretData builds one JSON text and a composite version string, and SetData parses
  * that text into Data. When reloading is on, Load also starts a background loop that refetches on
  * an interval; it replaces Data and raises a reload only when the composite version differs from
- * the stored one. Dispose stops that loop and waits for it to end.
+ * the stored one. Dispose stops that loop, waits for it to end and releases the client.
  */
 using System.IO;
 using System.Linq;
@@ -81,6 +81,8 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
       if (_reloadOnChange)
       {
          _onLog?.Invoke($"Starting polling for changes every {_refreshInterval} seconds");
+         // A repeated Load, as IConfigurationRoot.Reload makes, stops the loop of the one before.
+         _cancellationToken?.Cancel();
          _cancellationToken = new CancellationTokenSource();
          _pollingTask = PollForChangesAsync(_refreshInterval, _cancellationToken.Token);
       }
@@ -188,9 +190,9 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
 
       var newVersion = new StringBuilder();
 
-      // Version ids of all retrieved entries are joined, so adding or removing an entry also
-      // changes the result.
-      foreach (var secret in secrets)
+      // Version ids of all retrieved entries are joined in the order of their names, so adding or
+      // removing an entry also changes the result, and the same versions give the same string.
+      foreach (var secret in secrets.OrderBy(secret => secret.Key))
          newVersion.Append(secret.Value.VersionId);
 
       return (resultJson, newVersion.ToString());
@@ -203,6 +205,7 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
       {
          _onLog?.Invoke("Stopping secrets polling");
          _cancellationToken.Cancel();
+         _cancellationToken.Dispose();
          _cancellationToken = null;
       }
 
@@ -216,6 +219,7 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
       }
 
       _pollingTask = null;
+      _client.Dispose();
       _onLog?.Invoke("AmazonSecretsManagerConfigurationProvider disposed");
    }
 

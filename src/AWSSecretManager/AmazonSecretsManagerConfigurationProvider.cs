@@ -56,6 +56,9 @@ namespace AWSSecretManager
 
             if (_reloadOnChange)
             {
+                // A repeated Load, as IConfigurationRoot.Reload makes, stops the loop of the one
+                // before.
+                _cancellationToken?.Cancel();
                 _cancellationToken = new();
                 _pollingTask = PollForChangesAsync(_refreshInterval, _cancellationToken.Token);
             }
@@ -125,6 +128,7 @@ namespace AWSSecretManager
         {
             // Cancel the task and wait for it to finish.
             _cancellationToken?.Cancel();
+            _cancellationToken?.Dispose();
             _cancellationToken = null;
 
             try
@@ -137,6 +141,7 @@ namespace AWSSecretManager
             {}
 
             _pollingTask = null;
+            Client.Dispose();
         }
 
         private void SetData(string? secrets, bool triggerReload)
