@@ -163,7 +163,7 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
       // the JSON.
       if (secrets.ContainsKey(sensitiveKeysSecret) && secrets.ContainsKey(sensitiveSecret))
       {
-         jsonBuilder.Append(secrets[$"{sensitiveSecret}"].Secret);
+         jsonBuilder.Append(secrets[sensitiveSecret].Secret);
          var environmentVariables = SecretConfigurationFileParser.Parse(secrets[sensitiveKeysSecret].Secret);
          foreach (var key in environmentVariables.Keys)
             jsonBuilder.Replace(key, environmentVariables[key]);
@@ -172,13 +172,13 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
       if (secrets.ContainsKey(insensitiveSecret))
       {
          if (jsonBuilder.Length == 0)
-            jsonBuilder.Append(secrets[$"{insensitiveSecret}"].Secret);
+            jsonBuilder.Append(secrets[insensitiveSecret].Secret);
          else
          {
             // Merges the two objects textually by dropping the first's closing brace and the
             // second's opening one, so {"A":1} and {"B":2} become {"A":1,\n"B":2}.
             jsonBuilder = new StringBuilder(jsonBuilder.ToString().TrimEnd()[..^1]);
-            jsonBuilder.Append($",\n{secrets[$"{insensitiveSecret}"].Secret.TrimStart().TrimStart('{')}");
+            jsonBuilder.Append($",\n{secrets[insensitiveSecret].Secret.TrimStart().TrimStart('{')}");
          }
       }
 
