@@ -164,9 +164,9 @@ public class AmazonSecretsManagerConfigurationProvider : ConfigurationProvider, 
       if (secrets.ContainsKey(sensitiveKeysSecret) && secrets.ContainsKey(sensitiveSecret))
       {
          jsonBuilder.Append(secrets[sensitiveSecret].Secret);
-         var environmentVariables = SecretConfigurationFileParser.Parse(secrets[sensitiveKeysSecret].Secret);
-         foreach (var key in environmentVariables.Keys)
-            jsonBuilder.Replace(key, environmentVariables[key]);
+         var sensitiveKeys = SecretConfigurationFileParser.Parse(secrets[sensitiveKeysSecret].Secret);
+         foreach (var key in sensitiveKeys.Keys)
+            jsonBuilder.Replace(key, sensitiveKeys[key]);
       }
 
       if (secrets.ContainsKey(insensitiveSecret))
