@@ -87,13 +87,12 @@ namespace AWSSecretManager
         {
             var (secrets, version) = await GetSecretsAsync(cancellationToken);
 
-            var versionIdStr = version;
             // Settings are replaced and listeners notified only when the VersionId differs from
             // the last one seen.
-            if (!string.Equals(_lastSecretVersion?.ToString(), versionIdStr))
+            if (!string.Equals(_lastSecretVersion?.ToString(), version))
             {
                 _lastSecretVersion?.Clear();
-                _lastSecretVersion?.Append(versionIdStr);
+                _lastSecretVersion?.Append(version);
 
                 SetData(secrets: secrets, triggerReload: true);
             }
@@ -108,7 +107,6 @@ namespace AWSSecretManager
             };
 
             var response = await Client.GetSecretValueAsync(request, cancellationToken);
-            var versionStr = response.VersionId;
             string secrets;
 
             if (response.SecretString != null)
@@ -122,7 +120,7 @@ namespace AWSSecretManager
                 secrets = Encoding.UTF8.GetString(Convert.FromBase64String(reader.ReadToEnd()));
             }
 
-            return (secrets, versionStr);
+            return (secrets, response.VersionId);
         }
         public void Dispose()
         {
